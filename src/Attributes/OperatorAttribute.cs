@@ -207,16 +207,16 @@ namespace DalnoNex.Rule.Attributes
                 // Bool gets no IsNot, so a boolean field can only be compared with Is or checked
                 // for null.
                 case DataType.Bool: 
-                    IncludedOperators = IncludedOperator.Is | IncludedOperator.IsNull | IncludedOperator.IsNotNull; 
+                    IncludedOperators = IncludedOperator.Equal | IncludedOperator.IsNull | IncludedOperator.IsNotNull; 
                     break;
                 // Enum gets only equality operators. It has no null checks and no ordering.
                 case DataType.Enum: 
-                    IncludedOperators = IncludedOperator.Is | IncludedOperator.IsNot; 
+                    IncludedOperators = IncludedOperator.Equal | IncludedOperator.NotEqual; 
                     break;
                 // Numeric, Date and Time share the ordering comparisons and the null checks. None
                 // of the text-matching operators apply to them.
                 case DataType.Numeric: case DataType.Date: case DataType.Time:
-                    IncludedOperators = IncludedOperator.Is | IncludedOperator.IsNot | IncludedOperator.Less | 
+                    IncludedOperators = IncludedOperator.Equal | IncludedOperator.NotEqual | IncludedOperator.Less | 
                         IncludedOperator.LessOrEqual | IncludedOperator.Greater | IncludedOperator.GreaterOrEqual | 
                         IncludedOperator.IsNull | IncludedOperator.IsNotNull;
                     break;
@@ -224,7 +224,7 @@ namespace DalnoNex.Rule.Attributes
                 // set plus the null checks. A new DataType member lands here unless it gets its
                 // own case.
                 default: 
-                    IncludedOperators = IncludedOperator.Is | IncludedOperator.IsNot | IncludedOperator.Contains | 
+                    IncludedOperators = IncludedOperator.Equal | IncludedOperator.NotEqual | IncludedOperator.Contains | 
                         IncludedOperator.DoesNotContain | IncludedOperator.StartsWith | IncludedOperator.EndsWith | 
                         IncludedOperator.DoesNotStartWith | IncludedOperator.DoesNotEndWith | 
                         IncludedOperator.IsNull | IncludedOperator.IsNotNull;
@@ -242,7 +242,7 @@ namespace DalnoNex.Rule.Attributes
         {
             // This runs after this(type) has filled in the defaults. The caller's flags therefore
             // replace the defaults completely instead of adding to them. For example, passing only
-            // IncludedOperator.Is leaves just Is, even for a numeric type.
+            // IncludedOperator.Equal leaves just Equal, even for a numeric type.
             IncludedOperators = includedOperators;
         }
     }

@@ -562,7 +562,7 @@ namespace DalnoNex.Rule.Formats
 
                         element.Type = ElementType.Function;
                         element.FuncType = FunctionType.Name;
-                        element.Value = node.Attributes["methodName"].Value;
+                        element.Token = element.Value = node.Attributes["methodName"].Value;
 
                         if (node.Attributes["class"] != null)
                         {
@@ -588,7 +588,7 @@ namespace DalnoNex.Rule.Formats
                         element.Type = ElementType.Function;
                         element.FuncType = FunctionType.End;
                         element.Oper = oper; oper = OperatorType.None;
-                        element.Value = node.Attributes["methodName"].Value;
+                        element.Token = element.Value = node.Attributes["methodName"].Value;
 
                         // The End element is added after the switch by the common addElement step,
                         // so it follows all of its parameters.
@@ -598,7 +598,7 @@ namespace DalnoNex.Rule.Formats
 
                         element.Type = ElementType.Action;
                         element.FuncType = FunctionType.Name;
-                        element.Value = node.Attributes["methodName"].Value;
+                        element.Token = element.Value = node.Attributes["methodName"].Value;
 
                         if (node.Attributes["class"] != null)
                         {
@@ -620,7 +620,7 @@ namespace DalnoNex.Rule.Formats
                         element = new Element();
                         element.Type = ElementType.Action;
                         element.FuncType = FunctionType.End;
-                        element.Value = node.Attributes["methodName"].Value;
+                        element.Token = element.Value = node.Attributes["methodName"].Value;
 
                         break;
 
