@@ -17,7 +17,7 @@ namespace DalnoNex.Rule.Client
         /// </summary>
         public override string ToString()
         {
-            var s = new StringBuilder("{");
+            StringBuilder s = new StringBuilder("{");
             s.Append("\"v\":").Append(Value);
             s.Append(",\"n\":\"").Append(Encoder.Sanitize(Name)).Append("\"}");
 
