@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using DalnoNex.Rule.Common;
 using DalnoNex.Rule.Core;
@@ -71,9 +72,10 @@ namespace DalnoNex.Rule.Client
             s.Append("\",\"o\":").Append(int.Parse(Enum.Format(typeof(OperatorType), DataType, "D")));
             s.Append(",\"ai\":").Append(int.Parse(Enum.Format(typeof(ValueInputType), ValueInputType, "D")));
             s.Append(",\"t\":").Append(int.Parse(Enum.Format(typeof(ElementType), Type, "D")));
-            // Max and Min are appended without quotes, so the client reads them as numbers.
-            s.Append(",\"max\":").Append(Max);
-            s.Append(",\"min\":").Append(Min);
+            // Max and Min are appended without quotes, so the client reads them as numbers, and an
+            // unset limit as null.
+            s.Append(",\"max\":").Append(Max.HasValue ? Max.Value.ToString(CultureInfo.InvariantCulture) : "null");
+            s.Append(",\"min\":").Append(Min.HasValue ? Min.Value.ToString(CultureInfo.InvariantCulture) : "null");
             // "mds" is emitted only when a data source name is set. Unlike the earlier string
             // values, this one closes its own quote because the next key is unquoted.
             if (!String.IsNullOrWhiteSpace(DataSourceName))

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using DalnoNex.Rule.Common;
 using DalnoNex.Rule.Core;
@@ -39,9 +40,9 @@ namespace DalnoNex.Rule.Client
             s.Append("\",\"o\":").Append(int.Parse(Enum.Format(typeof(OperatorType), DataType, "D")));
             s.Append(",\"ai\":").Append(int.Parse(Enum.Format(typeof(ValueInputType), ValueInputType, "D")));
             s.Append(",\"t\":").Append(int.Parse(Enum.Format(typeof(ElementType), Type, "D")));
-            // Max is appended unquoted, as a number, and "max" follows "t" directly, with no
-            // string left open.
-            s.Append(",\"max\":").Append(Max);
+            // Max is appended unquoted, as a number or null, and "max" follows "t" directly, with
+            // no string left open.
+            s.Append(",\"max\":").Append(Max.HasValue ? Max.Value.ToString(CultureInfo.InvariantCulture) : "null");
             // The JSON literals true and false are written here, not Boolean.ToString output.
             s.Append(",\"l\":").Append(Nullable ? "true" : "false").Append("}");
 

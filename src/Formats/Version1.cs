@@ -955,11 +955,11 @@ namespace DalnoNex.Rule.Formats
 
                 case OperatorType.Enum:
 
-                    // A parameter enum must have class and assembly. On a field both are optional,
-                    // but assembly becomes required once class is present. The class is stored in
-                    // both En and Class, because GetXml writes fields from En and inputs from
-                    // Class.
-                    if (isParam || node.Attributes["class"] != null)
+                    // Class is optional, as GetXml writes none for a constant or for an input
+                    // without one, but assembly becomes required once class is present. The class
+                    // is stored in both En and Class, because GetXml writes fields from En and
+                    // inputs from Class.
+                    if (node.Attributes["class"] != null)
                     {
                         if (node.Attributes["assembly"] == null) { throw new MalformedXmlException("m101"); }
 

@@ -265,7 +265,7 @@ namespace DalnoNex.Rule.Formats
             catch (SourceException) //There is no action in source code.
             {
                 el.NotFound = true;
-                if (String.IsNullOrWhiteSpace(el.Value)) { el.Token = el.Value = node.Attributes["name"].Value; }
+                if (String.IsNullOrWhiteSpace(el.Value)) { token = el.Token = el.Value = node.Attributes["name"].Value; }
             }
             list.Add(el);
 
@@ -1177,7 +1177,7 @@ namespace DalnoNex.Rule.Formats
             switch (field.Oper)
             {
                 case OperatorType.Enum:
-                    if (field.Type == ElementType.Function && field.FuncType == FunctionType.End)
+                    if (field.Type == ElementType.Function && (field.FuncType == FunctionType.Name || field.FuncType == FunctionType.End))
                     {
                         enumType = field.ReturnEnumClass;
                         enumAssembly = field.ReturnEnumAssembly;

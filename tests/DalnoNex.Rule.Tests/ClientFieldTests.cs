@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using DalnoNex.Rule.Client;
 using DalnoNex.Rule.Models;
@@ -14,6 +15,24 @@ namespace DalnoNex.Rule.Tests
 
             Assert.Equal("{\"n\":\"Total\",\"v\":\"Total\",\"o\":2,\"ai\":0,\"t\":1,\"max\":5,\"min\":0,\"dec\":true,\"cal\":false,\"i\":true,\"l\":false}",
                 field.ToString());
+        }
+
+        [Fact]
+        public void WritesLimitsAsJsonNumbersOrNull()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                JsonElement numeric = JsonDocument.Parse(new NumericField { Name = "Total", Max = 99.5m }.ToString()).RootElement;
+                Assert.Equal(99.5m, numeric.GetProperty("max").GetDecimal());
+                Assert.Equal(JsonValueKind.Null, numeric.GetProperty("min").ValueKind);
+                Assert.Equal(JsonValueKind.Null, JsonDocument.Parse(new StringField { Name = "Name" }.ToString()).RootElement.GetProperty("max").ValueKind);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

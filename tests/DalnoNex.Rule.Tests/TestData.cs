@@ -23,6 +23,8 @@ namespace DalnoNex.Rule.Tests
             "<input type='numeric' class='System.Int32' min='0' max='100' allowDecimal='false' />" +
             "<constant type='string' class='System.String' value='x' /></parameters>" +
             "<returns type='numeric' class='System.Decimal' min='0' max='100' allowDecimal='true' allowCalculation='false' /></function>" +
+            "<function methodName='State' class='Shop.Rules' assembly='Shop'><parameters />" +
+            "<returns type='enum' class='Shop.Status' assembly='Shop' /></function>" +
             "<function methodName='Broken'><parameters /></function>" +
             "<action methodName='Notify' class='Shop.Mail' assembly='Shop'><parameters>" +
             "<input type='string' class='System.String' maxLength='100' /></parameters></action>" +
@@ -138,9 +140,6 @@ namespace DalnoNex.Rule.Tests
         }
 
         /// <summary>
-        /// Namespace manager with x bound to the rule namespace and y to its ui namespace.
-        /// </summary>
-        /// <summary>
         /// Text of the node at the path of a format-2.0 rule, or null when there is none.
         /// </summary>
         internal static string At(XmlDocument doc, string xpath)
@@ -149,6 +148,9 @@ namespace DalnoNex.Rule.Tests
             return node == null ? null : node.InnerText;
         }
 
+        /// <summary>
+        /// Namespace manager with x bound to the rule namespace and y to its ui namespace.
+        /// </summary>
         internal static XmlNamespaceManager Ns(XmlDocument doc)
         {
             XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);

@@ -82,6 +82,8 @@ namespace DalnoNex.Rule.Tests
                 "<if><function methodName=\"Calc\"><source />" +
                 "<input dataType=\"numeric\" type=\"input\" min=\"0\" max=\"9\" allowDecimal=\"false\">1</input>" +
                 "<constant dataType=\"string\" value=\"c\" />" +
+                // GetXml writes no class for an enum constant, nor for an enum input without one.
+                "<constant dataType=\"enum\" value=\"2\" /><input dataType=\"enum\" type=\"input\">3</input>" +
                 "<input dataType=\"numeric\" type=\"field\" propertyName=\"Total\" />" +
                 "<returns type=\"bool\" /></function><operator type=\"is\" dataType=\"bool\" /><value dataType=\"bool\">true</value></if>");
             string head = "Flow/None/None/None/if\nFunction/Name/None/None/Calc\n";
@@ -89,9 +91,10 @@ namespace DalnoNex.Rule.Tests
 
             Assert.Equal(head +
                 "Function/Param/Source/None/\nFunction/Param/Input/None/1\nFunction/Param/Constant/None/c\n" +
-                "Function/Param/Input/None/Total\n" + tail, Describe(Version1.LoadXml(rule, true)));
+                "Function/Param/Constant/None/2\nFunction/Param/Input/None/3\nFunction/Param/Input/None/Total\n" + tail, Describe(Version1.LoadXml(rule, true)));
             Assert.Equal(head +
-                "Function/Param/Input/None/1\nFunction/Comma/None/None/\nFunction/Param/Input/None/Total\n" + tail,
+                "Function/Param/Input/None/1\nFunction/Comma/None/None/\nFunction/Param/Input/None/3\n" +
+                "Function/Comma/None/None/\nFunction/Param/Input/None/Total\n" + tail,
                 Describe(Version1.LoadXml(rule, false)));
         }
 

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Xml;
 using DalnoNex.Rule.Formats;
+using DalnoNex.Rule.Models;
 using Xunit;
 using static DalnoNex.Rule.Tests.TestData;
 
@@ -26,6 +28,24 @@ namespace DalnoNex.Rule.Tests
             Assert.Equal("Shipping", At(doc, expression + "x:add/x:property/@name"));
             Assert.Equal("23", At(doc, expression + "x:add/x:multiply"));
             Assert.Equal("1", At(doc, "/x:dalnonex/x:rule/x:format/x:lines/x:line[@index='13']/@tabs"));
+        }
+
+        [Fact]
+        public void WritesEnumValueOfFunctionWithItsReturnType()
+        {
+            Element state = Method(ElementType.Function, FunctionType.Name, "State", OperatorType.Enum);
+            state.Class = state.En = "Shop.Rules";
+            state.Assembly = state.ReturnEnumAssembly = "Shop";
+            state.ReturnEnumClass = "Shop.Status";
+            List<Element> items = new List<Element>
+            {
+                E(ElementType.Flow, "if"), state, Method(ElementType.Function, FunctionType.End, "State", OperatorType.Enum),
+                E(ElementType.Operator, "equal", OperatorType.Enum), E(ElementType.Value, "1", OperatorType.Enum)
+            };
+
+            XmlDocument doc = Doc(Version2.GetXml(items, Source(), "r5", null, null, false));
+
+            Assert.Equal("1", At(doc, "//x:condition[x:method/@name='State']/x:value[@type='Shop.Status, Shop']"));
         }
 
         [Fact]
