@@ -1054,8 +1054,8 @@ namespace DalnoNex.Rule.Formats
             Element el;
             // res is the index the reader will see. Each NewLine, unlike tabs, counts once, and a
             // function or action parameter followed by another parameter counts twice to cover the
-            // comma between them. Example: name, p1, p2, end, newline gives the newline index 5
-            // (p1 plus comma).
+            // comma between them, unless the list holds that Comma element itself. Example: name,
+            // p1, p2, end, newline gives the newline index 5 (p1 plus comma).
             for (int i = 0, res = 0; i < lItems.Count; i++, res++)
             {
                 el = lItems[i];
@@ -1070,7 +1070,7 @@ namespace DalnoNex.Rule.Formats
                         ruleLine = null;
                         // A Param is never last, since an End element always follows it, so i + 1
                         // stays in range.
-                        if (el.FuncType == FunctionType.Param && lItems[i + 1].FuncType != FunctionType.End)
+                        if (el.FuncType == FunctionType.Param && lItems[i + 1].FuncType != FunctionType.End && lItems[i + 1].FuncType != FunctionType.Comma)
                         {
                             res++;
                         }

@@ -30,6 +30,8 @@ namespace DalnoNex.Rule.Tests
             "<input type='string' class='System.String' maxLength='100' /></parameters></action>" +
             "<action methodName='SetPriority' class='Shop.Mail' assembly='Shop'><parameters>" +
             "<input type='numeric' class='System.Int32' min='1' max='5' allowDecimal='false' /></parameters></action>" +
+            "<action methodName='Remind' class='Shop.Mail' assembly='Shop'><parameters><input type='string' class='System.String' maxLength='100' />" +
+            "<input type='numeric' class='System.Int32' min='1' max='5' allowDecimal='false' /></parameters></action>" +
             "</source></dalnonex>";
 
         internal static XmlDocument Source()

@@ -29,6 +29,28 @@ namespace DalnoNex.Rule.Tests
         }
 
         [Fact]
+        public void KeepsNewLineAfterCommaOfTheEditorsList()
+        {
+            List<Element> items = new List<Element>
+            {
+                E(ElementType.Flow, "if"),
+                E(ElementType.Field, "Paid", OperatorType.Bool), E(ElementType.Operator, "equal", OperatorType.Bool),
+                E(ElementType.Value, "true", OperatorType.Bool),
+                E(ElementType.Clause, "then"),
+                Method(ElementType.Action, FunctionType.Name, "Remind"), Input(ElementType.Action, "Late", OperatorType.String),
+                new Element { Type = ElementType.Action, FuncType = FunctionType.Comma },
+                Input(ElementType.Action, "2", OperatorType.Numeric), Method(ElementType.Action, FunctionType.End, "Remind"),
+                E(ElementType.NewLine),
+                E(ElementType.Flow, "else"),
+                Method(ElementType.Action, FunctionType.Name, "Notify"), Input(ElementType.Action, "Soon", OperatorType.String),
+                Method(ElementType.Action, FunctionType.End, "Notify")
+            };
+            string xml = Version2.GetXml(new List<Element>(items), Source(), "r1", null, null, false);
+
+            Assert.Equal(Describe(items), Describe(Version2.LoadXml(Doc(xml), Source())));
+        }
+
+        [Fact]
         public void ReadsRuleLayoutAndKeepsWhatTheSourceLacks()
         {
             string xml = "<rule xmlns='" + Xml.RuleNamespace + "'><definition><and>" +
