@@ -245,7 +245,7 @@ namespace DalnoNex.Rule.Formats
         /// </summary>
         private static void AppendActionElement(List<Element> list, XmlDocument source, XmlNode node)
         {
-            List<Element> params_ = null;
+            List<Element> parameters = null;
             var el = new Element();
             el.Type = ElementType.Action;
             el.FuncType = FunctionType.Name;
@@ -282,18 +282,18 @@ namespace DalnoNex.Rule.Formats
                     {
                         throw new MalformedXmlException("e102", new string[] { node.Attributes["name"].Value });   //Invalid number of action method parameters.
                     }
-                    params_ = new List<Element>();
+                    parameters = new List<Element>();
                     for (int i = 0; i < sourceActionParams.ChildNodes.Count; i++)
                     {
-                        XmlNode tmpSourceParameters = sourceActionParams.ChildNodes[i];
+                        XmlNode sourceParameter = sourceActionParams.ChildNodes[i];
                         // Positions stay aligned with node children because i indexes both lists;
                         // skipping does not shift them.
-                        if (tmpSourceParameters.Name == "constant" || tmpSourceParameters.Name == "source") continue;
+                        if (sourceParameter.Name == "constant" || sourceParameter.Name == "source") continue;
                         var paramEl = new Element();
                         paramEl.Type = ElementType.Action;
                         paramEl.FuncType = FunctionType.Param;
                         paramEl.ParameterType = ParameterType.Input;
-                        paramEl.Oper = Converter.ClientStringToClientType(tmpSourceParameters.Attributes["type"].Value);
+                        paramEl.Oper = Converter.ClientStringToClientType(sourceParameter.Attributes["type"].Value);
                         paramEl.InpType = node.ChildNodes[i].Name == "property" ? InputType.Field : InputType.Input;
                         if (paramEl.InpType == InputType.Field)
                         {
@@ -302,20 +302,20 @@ namespace DalnoNex.Rule.Formats
                         else
                         {
                             paramEl.Value = Encoder.Sanitize(node.ChildNodes[i].InnerText);
-                            SetElementValues(paramEl, tmpSourceParameters, true);
+                            SetElementValues(paramEl, sourceParameter, true);
                         }
-                        params_.Add(paramEl);
+                        parameters.Add(paramEl);
                     }
                 }
             }
             else
             {
-                params_ = null;
+                parameters = null;
             }
 
-            if (params_ != null && params_.Count > 0)
+            if (parameters != null && parameters.Count > 0)
             {
-                for (int i = 0; i < params_.Count; i++)
+                for (int i = 0; i < parameters.Count; i++)
                 {
                     if (i > 0)
                     {
@@ -324,15 +324,15 @@ namespace DalnoNex.Rule.Formats
                         commaEl.FuncType = FunctionType.Comma;
                         list.Add(commaEl);
                     }
-                    list.Add(params_[i]);
+                    list.Add(parameters[i]);
                 }
             }
 
             // The End element repeats the token and NotFound flag so the editor can pair it with
             // its name element.
-            bool isNotFond = el.NotFound;
+            bool isNotFound = el.NotFound;
             el = new Element();
-            el.NotFound = isNotFond;
+            el.NotFound = isNotFound;
             el.Type = ElementType.Action;
             el.FuncType = FunctionType.End;
             el.Token = el.Value = token;
@@ -427,13 +427,13 @@ namespace DalnoNex.Rule.Formats
                             fieldParams = new List<Element>();
                             for (int i = 0; i < sourceMethodParams.ChildNodes.Count; i++)
                             {
-                                XmlNode tmpSourceMethodParams = sourceMethodParams.ChildNodes[i];
-                                if (tmpSourceMethodParams.Name == "constant" || tmpSourceMethodParams.Name == "source") continue;
+                                XmlNode sourceParameter = sourceMethodParams.ChildNodes[i];
+                                if (sourceParameter.Name == "constant" || sourceParameter.Name == "source") continue;
                                 var paramEl = new Element();
                                 paramEl.Type = ElementType.Function;
                                 paramEl.FuncType = FunctionType.Param;
                                 paramEl.ParameterType = ParameterType.Input;
-                                paramEl.Oper = Converter.ClientStringToClientType(tmpSourceMethodParams.Attributes["type"].Value);
+                                paramEl.Oper = Converter.ClientStringToClientType(sourceParameter.Attributes["type"].Value);
                                 paramEl.InpType = fieldNode.ChildNodes[i].Name == "property" ? InputType.Field : InputType.Input;
                                 if (paramEl.InpType == InputType.Field)
                                 {
@@ -442,7 +442,7 @@ namespace DalnoNex.Rule.Formats
                                 else
                                 {
                                     paramEl.Value = Encoder.Sanitize(fieldNode.ChildNodes[i].InnerText);
-                                    SetElementValues(paramEl, tmpSourceMethodParams, true);
+                                    SetElementValues(paramEl, sourceParameter, true);
                                 }
                                 fieldParams.Add(paramEl);
                             }
