@@ -1266,8 +1266,7 @@ namespace DalnoNex.Rule.Formats
                 element = doc.CreateElement("value", Xml.RuleNamespace);
                 if (condition.Operator.Oper != OperatorType.String)
                 {
-                    string tmp = GetTypeByFieldName(source, condition);
-                    element.SetAttribute("type", tmp);
+                    element.SetAttribute("type", GetTypeByFieldName(source, condition));
                 }
                 fieldElement.AppendChild(element);
             }
@@ -1291,9 +1290,8 @@ namespace DalnoNex.Rule.Formats
                     {
                         // Numeric operators always store "numeric"; other types take the source
                         // class of the field, function return or, for rule references, bool.
-                        string tmp = condition.Operator.Oper == OperatorType.Numeric ? "numeric" :
-                            GetTypeByFieldName(source, condition);
-                        element.SetAttribute("type", tmp);
+                        element.SetAttribute("type", condition.Operator.Oper == OperatorType.Numeric ? "numeric" :
+                            GetTypeByFieldName(source, condition));
                     }
                     FillNodeUiAttributes(element, condition.Field);
                     element.InnerText = condition.Field.Oper == OperatorType.String ? Encoder.ClearXml(condition.Value.Value) : condition.Value.Value;
