@@ -449,30 +449,30 @@ namespace DalnoNex.Rule.Formats
                         }
                         #endregion
 
-                        XmlNode sourceOper = sourceFunction.ChildNodes[1];
-                        fieldEl.Oper = Converter.ClientStringToClientType(sourceOper.Attributes["type"].Value);
+                        XmlNode sourceReturn = sourceFunction.ChildNodes[1];
+                        fieldEl.Oper = Converter.ClientStringToClientType(sourceReturn.Attributes["type"].Value);
 
                         switch (fieldEl.Oper)
                         {
                             case OperatorType.String:
-                                fieldEl.Max = Int32.Parse(sourceOper.Attributes["maxLength"].Value);
+                                fieldEl.Max = Int32.Parse(sourceReturn.Attributes["maxLength"].Value);
                                 break;
                             case OperatorType.Numeric:
-                                fieldEl.Dec = sourceOper.Attributes["allowDecimal"].Value == "true";
-                                fieldEl.Min = Decimal.Parse(sourceOper.Attributes["min"].Value);
-                                fieldEl.Max = Decimal.Parse(sourceOper.Attributes["max"].Value);
-                                fieldEl.Cal = sourceOper.Attributes["allowCalculation"].Value == "true";
+                                fieldEl.Dec = sourceReturn.Attributes["allowDecimal"].Value == "true";
+                                fieldEl.Min = Decimal.Parse(sourceReturn.Attributes["min"].Value);
+                                fieldEl.Max = Decimal.Parse(sourceReturn.Attributes["max"].Value);
+                                fieldEl.Cal = sourceReturn.Attributes["allowCalculation"].Value == "true";
                                 break;
                             case OperatorType.Date:
                             case OperatorType.Time:
-                                fieldEl.Format = sourceOper.Attributes["format"].Value;
+                                fieldEl.Format = sourceReturn.Attributes["format"].Value;
                                 break;
                             case OperatorType.Enum:
-                                if (sourceOper.Attributes["class"] == null)
+                                if (sourceReturn.Attributes["class"] == null)
                                 {
                                     throw new MalformedXmlException("m213");  //Class attribute is missing.
                                 }
-                                SetElementType(fieldEl, sourceOper.Attributes["class"].Value, true);
+                                SetElementType(fieldEl, sourceReturn.Attributes["class"].Value, true);
                                 break;
                         }
                     }
@@ -874,29 +874,29 @@ namespace DalnoNex.Rule.Formats
             }
 
             XmlElement nodeParent;
-            XmlElement orElement = null;
+            XmlElement groupElement = null;
             // The top level of a single-condition rule gets no grouping element; any nested level
             // always gets one, defaulting to "and" when it holds no joiner.
             if ((index > 0) || (clause != null))
             {
-                orElement = doc.CreateElement(clause == null ? "and" : clause.Value == "and" ? "and" : "or", Xml.RuleNamespace);
+                groupElement = doc.CreateElement(clause == null ? "and" : clause.Value == "and" ? "and" : "or", Xml.RuleNamespace);
             }
 
             // The element before a nested level is the left parenthesis that opened it. Only
             // parentheses typed by the user carry IsOrganicParenthesis, so only those are stored
             // with the ui "block" attribute; the reader turns that back into visible parentheses.
-            if (orElement != null && index > 0)
+            if (groupElement != null && index > 0)
             {
                 Element prevEl = items[index - 1];
                 if (prevEl.Type == ElementType.LeftParenthesis && prevEl.IsOrganicParenthesis)
                 {
-                    orElement.SetAttribute("block", Xml.UiNamespace, "true");
+                    groupElement.SetAttribute("block", Xml.UiNamespace, "true");
                 }
             }
                 
-            if (orElement != null)
+            if (groupElement != null)
             {
-                parent.AppendChild(orElement);
+                parent.AppendChild(groupElement);
             }
 
             RuleCondition cond = null;
@@ -915,7 +915,7 @@ namespace DalnoNex.Rule.Formats
 
                     case ElementType.LeftParenthesis:
                         index++;
-                        FillEvaluationNodes(doc, orElement == null ? parent : orElement, items, source, ref index);
+                        FillEvaluationNodes(doc, groupElement == null ? parent : groupElement, items, source, ref index);
                         break;
 
                     case ElementType.LeftBracket:
@@ -954,7 +954,7 @@ namespace DalnoNex.Rule.Formats
                 // order but one condition must be complete before the next begins.
                 if (cond != null && cond.Valid)
                 {
-                    AppendConditionNode(doc, orElement == null ? parent : orElement, cond, source);
+                    AppendConditionNode(doc, groupElement == null ? parent : groupElement, cond, source);
                     cond = null;
                 }
                 index++;
@@ -1162,11 +1162,11 @@ namespace DalnoNex.Rule.Formats
             }
         }
 
-        private static void SetParamType(Element parameter, XmlElement property, Element method, XmlDocument source, int index)
+        private static void SetParamType(Element parameter, XmlElement valueElement, Element method, XmlDocument source, int index)
         {
             if (parameter.Oper != OperatorType.String)
             {
-                property.SetAttribute("type", GetParamType(method, source, index));
+                valueElement.SetAttribute("type", GetParamType(method, source, index));
             }
         }
 
@@ -1199,7 +1199,7 @@ namespace DalnoNex.Rule.Formats
         private static void AppendConditionNode(XmlDocument doc, XmlElement parent, RuleCondition condition, XmlDocument source)
         {
             XmlElement element;
-            XmlElement fieldElement = doc.CreateElement("condition", Xml.RuleNamespace);
+            XmlElement conditionElement = doc.CreateElement("condition", Xml.RuleNamespace);
 
             string conditionOper = null;
             // Null-check operators are stored as the plain equality operator for the field type
@@ -1210,7 +1210,7 @@ namespace DalnoNex.Rule.Formats
                     RuleValidator.IsNegativeNullableOperator(condition.Operator.Value));
             }
             else conditionOper = condition.Operator.Value;
-            fieldElement.SetAttribute("type", conditionOper);
+            conditionElement.SetAttribute("type", conditionOper);
 
             if (condition.Operator.Oper == OperatorType.String && condition.Value != null)
             {
@@ -1221,7 +1221,7 @@ namespace DalnoNex.Rule.Formats
                 valueComparison = GetComparison(condition.Field.StringComparison, valueComparison);
                 if (valueComparison != StringComparison.OrdinalIgnoreCase)
                 {
-                    fieldElement.SetAttribute("stringComparison", valueComparison.ToString());
+                    conditionElement.SetAttribute("stringComparison", valueComparison.ToString());
                 }
             }
 
@@ -1233,14 +1233,14 @@ namespace DalnoNex.Rule.Formats
                         element = doc.CreateElement("rule", Xml.RuleNamespace);
                         element.SetAttribute("id", condition.Field.Value);
 
-                        fieldElement.AppendChild(element);
+                        conditionElement.AppendChild(element);
                     }
                     else
                     {
                         element = doc.CreateElement("property", Xml.RuleNamespace);
                         element.SetAttribute("name", condition.Field.Value);
 
-                        fieldElement.AppendChild(element);
+                        conditionElement.AppendChild(element);
                     }
                     break;
                 case ElementType.Function:
@@ -1253,7 +1253,7 @@ namespace DalnoNex.Rule.Formats
                     FillMethodNode(doc, element, condition.Field, condition.Parameters, 
                                                             condition.IsFirstParamMethod, condition.MethodParameters, source);
 
-                    fieldElement.AppendChild(element);
+                    conditionElement.AppendChild(element);
                     break;
                 default:
                     throw new InvalidRuleException("i105");  //Missing condition field,
@@ -1268,11 +1268,11 @@ namespace DalnoNex.Rule.Formats
                 {
                     element.SetAttribute("type", GetTypeByFieldName(source, condition));
                 }
-                fieldElement.AppendChild(element);
+                conditionElement.AppendChild(element);
             }
             else if (condition.Calculation != null)
             {
-                fieldElement.AppendChild(condition.Calculation);
+                conditionElement.AppendChild(condition.Calculation);
             }
             else
             {
@@ -1281,7 +1281,7 @@ namespace DalnoNex.Rule.Formats
                     element = doc.CreateElement("property", Xml.RuleNamespace);
                     element.SetAttribute("name", condition.Value.Value);
 
-                    fieldElement.AppendChild(element);
+                    conditionElement.AppendChild(element);
                 }
                 else
                 {
@@ -1296,11 +1296,11 @@ namespace DalnoNex.Rule.Formats
                     FillNodeUiAttributes(element, condition.Field);
                     element.InnerText = condition.Field.Oper == OperatorType.String ? Encoder.ClearXml(condition.Value.Value) : condition.Value.Value;
 
-                    fieldElement.AppendChild(element);
+                    conditionElement.AppendChild(element);
                 }
             }
 
-            parent.AppendChild(fieldElement);
+            parent.AppendChild(conditionElement);
         }
 
         private static void AppendLineNode(XmlDocument doc, XmlElement format, RuleLine line)
