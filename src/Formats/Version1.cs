@@ -57,7 +57,7 @@ namespace DalnoNex.Rule.Formats
                 Extract(rule.SelectSingleNode("dalnonex/rule").ChildNodes, items, includeHiddenParameters);
             }
             catch (MalformedXmlException) { throw; }
-            catch (Exception ex2) { throw new InvalidRuleException("i125", new string[] { ex2.Message }); }
+            catch (Exception ex) { throw new InvalidRuleException("i125", new string[] { ex.Message }); }
 
             return items;
         }
@@ -77,7 +77,7 @@ namespace DalnoNex.Rule.Formats
             XmlElement rootNode = doc.CreateElement("rule");
             XmlElement parentNode = null;
 
-            XmlNode function = null;
+            XmlNode sourceNode = null;
 
             string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
@@ -113,19 +113,19 @@ namespace DalnoNex.Rule.Formats
 
                                 // The token must resolve in the source. A null result would fail
                                 // at the attribute lookup on the next line.
-                                if (item.Type == ElementType.Action) { function = SourceLoader.GetActionByToken(source, item.Token); }
-                                else { function = SourceLoader.GetFunctionByToken(source, item.Token); }
+                                if (item.Type == ElementType.Action) { sourceNode = SourceLoader.GetActionByToken(source, item.Token); }
+                                else { sourceNode = SourceLoader.GetFunctionByToken(source, item.Token); }
 
                                 // The class attribute is copied only if the source declares it,
                                 // and assembly only together with class. This mirrors how Extract
                                 // reads them back.
-                                if (function.Attributes["class"] != null)
+                                if (sourceNode.Attributes["class"] != null)
                                 {
-                                    currentNode.SetAttribute("class", function.Attributes["class"].Value);
+                                    currentNode.SetAttribute("class", sourceNode.Attributes["class"].Value);
 
-                                    if (function.Attributes["assembly"] != null)
+                                    if (sourceNode.Attributes["assembly"] != null)
                                     {
-                                        currentNode.SetAttribute("assembly", function.Attributes["assembly"].Value);
+                                        currentNode.SetAttribute("assembly", sourceNode.Attributes["assembly"].Value);
                                     }
                                 }
 
@@ -235,40 +235,40 @@ namespace DalnoNex.Rule.Formats
                                     // function that has a return node with the attributes its type
                                     // needs. For example, a numeric type needs min, max,
                                     // allowDecimal and allowCalculation.
-                                    function = SourceLoader.GetReturnNode(SourceLoader.GetFunctionByToken(source, item.Token));
+                                    sourceNode = SourceLoader.GetReturnNode(SourceLoader.GetFunctionByToken(source, item.Token));
 
-                                    currentNode.SetAttribute("type", function.Attributes["type"].Value);
+                                    currentNode.SetAttribute("type", sourceNode.Attributes["type"].Value);
 
-                                    switch (Converter.ClientStringToClientType(function.Attributes["type"].Value))
+                                    switch (Converter.ClientStringToClientType(sourceNode.Attributes["type"].Value))
                                     {
                                         case OperatorType.String:
 
-                                            currentNode.SetAttribute("maxLength", function.Attributes["maxLength"].Value);
+                                            currentNode.SetAttribute("maxLength", sourceNode.Attributes["maxLength"].Value);
 
                                             break;
 
                                         case OperatorType.Numeric:
 
-                                            currentNode.SetAttribute("min", function.Attributes["min"].Value);
-                                            currentNode.SetAttribute("max", function.Attributes["max"].Value);
+                                            currentNode.SetAttribute("min", sourceNode.Attributes["min"].Value);
+                                            currentNode.SetAttribute("max", sourceNode.Attributes["max"].Value);
                                             // Any attribute value other than "true" is written as
                                             // "false", which normalises the stored flag.
-                                            currentNode.SetAttribute("allowDecimal", function.Attributes["allowDecimal"].Value == "true" ? "true" : "false");
-                                            currentNode.SetAttribute("allowCalculation", function.Attributes["allowCalculation"].Value == "true" ? "true" : "false");
+                                            currentNode.SetAttribute("allowDecimal", sourceNode.Attributes["allowDecimal"].Value == "true" ? "true" : "false");
+                                            currentNode.SetAttribute("allowCalculation", sourceNode.Attributes["allowCalculation"].Value == "true" ? "true" : "false");
 
                                             break;
 
                                         case OperatorType.Date:
                                         case OperatorType.Time:
 
-                                            currentNode.SetAttribute("format", Encoder.Sanitize(function.Attributes["format"].Value));
+                                            currentNode.SetAttribute("format", Encoder.Sanitize(sourceNode.Attributes["format"].Value));
 
                                             break;
 
                                         case OperatorType.Enum:
 
-                                            currentNode.SetAttribute("class", function.Attributes["class"].Value);
-                                            currentNode.SetAttribute("assembly", function.Attributes["assembly"].Value);
+                                            currentNode.SetAttribute("class", sourceNode.Attributes["class"].Value);
+                                            currentNode.SetAttribute("assembly", sourceNode.Attributes["assembly"].Value);
 
                                             break;
                                     }
@@ -410,7 +410,7 @@ namespace DalnoNex.Rule.Formats
 
                                  // The field lookup result for string fields is not used to write
                                  // any attribute here.
-                                 function = SourceLoader.GetFieldByPropertyName(source, item.Value);
+                                 sourceNode = SourceLoader.GetFieldByPropertyName(source, item.Value);
 
                                  break;
 
@@ -435,12 +435,12 @@ namespace DalnoNex.Rule.Formats
                                  // The assembly comes from the source field node, while the class
                                  // comes from item.En. So the property must exist in the source
                                  // whenever En is set.
-                                 function = SourceLoader.GetFieldByPropertyName(source, item.Value);
+                                 sourceNode = SourceLoader.GetFieldByPropertyName(source, item.Value);
 
                                  if (item.En != null)
                                  {
                                      currentNode.SetAttribute("class", item.En);
-                                     currentNode.SetAttribute("assembly", function.Attributes["assembly"].Value);
+                                     currentNode.SetAttribute("assembly", sourceNode.Attributes["assembly"].Value);
                                  }
 
                                  break;
@@ -524,7 +524,7 @@ namespace DalnoNex.Rule.Formats
         private static void Extract(XmlNodeList nodes, List<Element> elements, bool includeHiddenParameters)
         {
             Element element = null;
-            Element del = null;
+            Element nameElement = null;
 
             bool addElement = true;
             XmlNode funcNode = null;
@@ -703,32 +703,32 @@ namespace DalnoNex.Rule.Formats
                         // The returns node updates the nearest earlier Name element instead of
                         // adding an element of its own. It must therefore follow its function's
                         // Name element in the list.
-                        del = GetPreviousElementByFunctionType(elements, FunctionType.Name);
+                        nameElement = GetPreviousElementByFunctionType(elements, FunctionType.Name);
 
-                        del.Oper = Converter.ClientStringToClientType(node.Attributes["type"].Value);
+                        nameElement.Oper = Converter.ClientStringToClientType(node.Attributes["type"].Value);
 
-                        switch (del.Oper)
+                        switch (nameElement.Oper)
                         {
                             case OperatorType.String:
 
                                 // A string return's maxLength goes into Max, which is decimal,
                                 // after an int parse. A non-integer length fails here.
-                                del.Max = int.Parse(node.Attributes["maxLength"].Value);
+                                nameElement.Max = int.Parse(node.Attributes["maxLength"].Value);
 
                                 break;
 
                             case OperatorType.Numeric:
 
-                                del.Dec = node.Attributes["allowDecimal"].Value == "true";
-                                del.Min = decimal.Parse(node.Attributes["min"].Value);
-                                del.Max = decimal.Parse(node.Attributes["max"].Value);
-                                del.Cal = node.Attributes["allowCalculation"].Value == "true";
+                                nameElement.Dec = node.Attributes["allowDecimal"].Value == "true";
+                                nameElement.Min = decimal.Parse(node.Attributes["min"].Value);
+                                nameElement.Max = decimal.Parse(node.Attributes["max"].Value);
+                                nameElement.Cal = node.Attributes["allowCalculation"].Value == "true";
 
                                 break;
 
                             case OperatorType.Date: case OperatorType.Time:
 
-                                del.Format = Encoder.Desanitize(node.Attributes["format"].Value);
+                                nameElement.Format = Encoder.Desanitize(node.Attributes["format"].Value);
 
                                 break;
 
@@ -739,8 +739,8 @@ namespace DalnoNex.Rule.Formats
                                 if (node.Attributes["class"] == null) { throw new MalformedXmlException("m213"); }
                                 if (node.Attributes["assembly"] == null) { throw new MalformedXmlException("m101"); }
 
-                                del.ReturnEnumClass = node.Attributes["class"].Value;
-                                del.ReturnEnumAssembly = node.Attributes["assembly"].Value;
+                                nameElement.ReturnEnumClass = node.Attributes["class"].Value;
+                                nameElement.ReturnEnumAssembly = node.Attributes["assembly"].Value;
 
                                 break;
                         }
