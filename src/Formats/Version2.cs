@@ -349,10 +349,10 @@ namespace DalnoNex.Rule.Formats
             Element fieldEl = null;
             Element methodEndEl = null;
             Element valueEl = null;
-            Element calcParEl = null;
-            Element calcParEndEl = null;
+            Element leftBracketEl = null;
+            Element rightBracketEl = null;
             List<Element> fieldParams = null;
-            List<Element> calcEl = null;
+            List<Element> calcElements = null;
 
             switch (fieldNode.Name)
             {
@@ -497,14 +497,14 @@ namespace DalnoNex.Rule.Formats
             switch (valueNode.Name)
             {
                 case "expression":
-                    calcParEl = new Element();
-                    calcParEl.Type = ElementType.LeftBracket;
-                    calcParEndEl = new Element();
-                    calcParEndEl.Type = ElementType.RightBracket;
+                    leftBracketEl = new Element();
+                    leftBracketEl.Type = ElementType.LeftBracket;
+                    rightBracketEl = new Element();
+                    rightBracketEl.Type = ElementType.RightBracket;
 
-                    calcEl = new List<Element>();
+                    calcElements = new List<Element>();
 
-                    AppendExpressionElements(calcEl, valueNode, uiNamespace);
+                    AppendExpressionElements(calcElements, valueNode, uiNamespace);
 
                     break;
                 case "property":
@@ -562,14 +562,14 @@ namespace DalnoNex.Rule.Formats
                 list.Add(valueEl);
             }
 
-            if (calcParEl != null)
+            if (leftBracketEl != null)
             {
-                list.Add(calcParEl);
-                foreach (Element e in calcEl)
+                list.Add(leftBracketEl);
+                foreach (Element e in calcElements)
                 {
                     list.Add(e);
                 }
-                list.Add(calcParEndEl);
+                list.Add(rightBracketEl);
             }
         }
         
